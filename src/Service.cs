@@ -1,0 +1,100 @@
+using System;
+using System.Diagnostics;
+
+namespace Bravilio.ixreRio.SystemAgent {
+    /// <summary>
+    /// A periodically updated set of statistics about a service managed by this system agent.
+    /// </summary>
+    public class Service {
+
+        private ixreRio.Admin.Message.ServiceStatus status;
+
+        private String type;
+
+        private int pid;
+
+        private String processName;
+
+        private Boolean isRunning;
+
+        private Process process;
+
+        /// <summary>
+        /// The interval the service reports between status messages; Services.checkHeartbeats waits
+        /// twice this long before flagging it.
+        /// </summary>
+        private TimeSpan heartbeat;
+
+        public ixreRio.Admin.Message.ServiceStatus Status {
+            get {
+                return this.status;
+            }
+
+            set {
+                this.status = value;
+            }
+        }
+
+
+        public String ServiceType {
+            get {
+                return this.type;
+            }
+
+            set {
+                this.type = value;
+            }
+        }
+
+        public int PID {
+            get {
+                return this.pid;
+            }
+
+            set {
+                this.pid = value;
+            }
+        }
+
+        public String ProcessName {
+            get {
+                return this.processName;
+            }
+
+            set {
+                this.processName = value;
+            }
+        }
+
+        public Boolean IsRunning {
+            get {
+                return this.isRunning;
+            }
+
+            set {
+                this.isRunning = value;
+            }
+        }
+
+        public Process ServiceProcess {
+            get {
+                return this.process;
+            }
+
+            set {
+                this.process = value;
+            }
+        }
+
+        public TimeSpan Heartbeat {
+            get {
+                return this.heartbeat;
+            }
+
+            set {
+                this.heartbeat = value;
+            }
+        }
+
+    }
+}
