@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using Bravilio.ixreRio.Admin.Message;
 using System.Threading;
 using Bravilio.ixreRio.SystemAgent;
 using RabbitMQ.Client;
@@ -38,6 +40,21 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
                     return result;
                 }
                 Thread.Sleep(50);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The next status on the controller route that fits the condition, or null after the
+        /// timeout.
+        /// </summary>
+        public AgentStatusMessage waitForStatus(Func<AgentStatusMessage, bool> condition, int seconds) {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            for (BasicGetResult result; null != (result = this.waitForStatus((int)(end - DateTime.Now).TotalSeconds + 1)) && DateTime.Now < end; ) {
+                AgentStatusMessage status = (AgentStatusMessage)new MessageUtility("test").decode(Encoding.UTF8.GetString(result.Body.ToArray()));
+                if (condition(status)) {
+                    return status;
+                }
             }
             return null;
         }
