@@ -141,9 +141,16 @@ namespace Bravilio.ixreRio.SystemAgent
             {
                 return true;
             }
-            // The configured start is not lowered here, so the next enableMissingServices pass
-            // will start a new instance of this type.
             Service service = serviceList.ElementAt(index);
+            foreach (ServiceConfig config in configuration.services)
+            {
+                if (config.ServiceType.Equals(service.ServiceType))
+                {
+                    // Lower the configured start, never below 0, so enableMissingServices does not
+                    // start a replacement.
+                    config.start = Math.Max(0, config.start - 1);
+                }
+            }
 
             return stopService(service);
         }
