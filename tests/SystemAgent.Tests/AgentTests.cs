@@ -59,15 +59,6 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             this.broker.Dispose();
         }
 
-        private static bool waitFor(Func<bool> condition, int seconds) {
-            for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(50)) {
-                if (condition()) {
-                    return true;
-                }
-            }
-            return condition();
-        }
-
         private static bool alive(int pid) {
             return File.Exists("/proc/" + pid + "/stat");
         }
@@ -125,7 +116,7 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             this.cancel("CancelResource", "999999");
             this.cancel("CancelResource", resource.ToString());
             this.cancel("CancelService", service.ToString());
-            Assert.True(waitFor(() => 1 == agent.Services.ServiceList.Count && service != agent.Services.ServiceList[0].PID, 20));
+            Assert.True(TestBroker.waitFor(() => 1 == agent.Services.ServiceList.Count && service != agent.Services.ServiceList[0].PID, 20));
             Assert.False(alive(resource) || alive(service));
             Assert.Equal(1, resourcesStarted);
             Assert.NotEqual(resource, agent.Resources.ResourceList.Single().PID);
@@ -146,10 +137,10 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
 
             int exited = agent.Resources.ResourceList[0].PID;
             Process.GetProcessById(exited).Kill();
-            Assert.True(waitFor(() => 1 == terminated.Count, 5));
+            Assert.True(TestBroker.waitFor(() => 1 == terminated.Count, 5));
             Assert.Contains(exited.ToString(), terminated[0].Message);
             Assert.Equal(5, agent.AvailableResources);
-            Assert.True(waitFor(() => 1 == agent.Resources.ResourceList.Count, 5));
+            Assert.True(TestBroker.waitFor(() => 1 == agent.Resources.ResourceList.Count, 5));
             Assert.Equal(3, agent.AvailableResources);
 
             int silent = agent.Resources.ResourceList[0].PID;
@@ -164,8 +155,8 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             lastServiceStatus.ServiceStatus = new ServiceStatus() { ServiceType = this.serviceType, process = hung.ToString(), HealthCode = HealthCode.RESOURCE_ABNORMAL };
             this.silence(hung, lastServiceStatus);
 
-            Assert.True(waitFor(() => agent.Resources.ResourceList.Any(r => silent != r.PID) && agent.Services.ServiceList.Any(s => hung != s.PID), 15));
-            Assert.True(waitFor(() => 1 == agent.Resources.ResourceList.Count && 1 == agent.Services.ServiceList.Count, 5));
+            Assert.True(TestBroker.waitFor(() => agent.Resources.ResourceList.Any(r => silent != r.PID) && agent.Services.ServiceList.Any(s => hung != s.PID), 15));
+            Assert.True(TestBroker.waitFor(() => 1 == agent.Resources.ResourceList.Count && 1 == agent.Services.ServiceList.Count, 5));
             Assert.False(alive(silent) || alive(hung));
             Assert.Single(terminated);
         }

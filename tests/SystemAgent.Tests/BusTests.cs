@@ -53,9 +53,7 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
                     Thread.Sleep(200);
                     handler.publish(args["EXCHANGE"], args["QUEUE"], null, "good", null, new MessageUtility("controller:1").encodeBytes(cancel));
 
-                    for (int i = 0; i < 100 && recorder.ids.Count < 2; i++) {
-                        Thread.Sleep(50);
-                    }
+                    TestBroker.waitFor(() => 2 == recorder.ids.Count, 5);
                     Assert.Equal(new List<string>() { "bad", "good" }, recorder.ids);
                 }
                 finally {

@@ -41,12 +41,6 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             }
         }
 
-        private static void waitFor(Func<bool> condition) {
-            for (int i = 0; i < 100 && !condition(); i++) {
-                Thread.Sleep(20);
-            }
-        }
-
         [Fact]
         public void statusFromChildrenReachesTheirEntriesOneMessageAfterAnother() {
             this.resources.add(new Resource() { PID = 4242, ResourceType = "db" });
@@ -62,7 +56,7 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
 
             Resource resource = this.resources.ResourceList[0];
             Service service = this.services.get("4343");
-            waitFor(() => null != resource.Status && null != service.Status);
+            TestBroker.waitFor(() => null != resource.Status && null != service.Status, 2);
             Assert.Equal(HealthCode.RESOURCE_ABNORMAL, resource.Status.HealthCode);
             Assert.Equal(TimeSpan.FromSeconds(5), resource.Heartbeat);
             Assert.Equal(TimeSpan.FromMinutes(2), service.Heartbeat);

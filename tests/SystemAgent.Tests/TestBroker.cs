@@ -33,15 +33,9 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
         /// The next message on the controller route, or null after the timeout.
         /// </summary>
         public BasicGetResult waitForStatus(int seconds) {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (DateTime.Now < end) {
-                BasicGetResult result = this.Channel.BasicGet(this.ControllerQueue, true);
-                if (null != result) {
-                    return result;
-                }
-                Thread.Sleep(50);
-            }
-            return null;
+            BasicGetResult result = null;
+            waitFor(() => null != (result = this.Channel.BasicGet(this.ControllerQueue, true)), seconds);
+            return result;
         }
 
         /// <summary>
@@ -49,14 +43,21 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
         /// timeout.
         /// </summary>
         public AgentStatusMessage waitForStatus(Func<AgentStatusMessage, bool> condition, int seconds) {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            for (BasicGetResult result; null != (result = this.waitForStatus((int)(end - DateTime.Now).TotalSeconds + 1)) && DateTime.Now < end; ) {
-                AgentStatusMessage status = (AgentStatusMessage)new MessageUtility("test").decode(Encoding.UTF8.GetString(result.Body.ToArray()));
-                if (condition(status)) {
-                    return status;
+            AgentStatusMessage status = null;
+            return waitFor(() => {
+                BasicGetResult result = this.Channel.BasicGet(this.ControllerQueue, true);
+                status = (null == result) ? null : (AgentStatusMessage)new MessageUtility("test").decode(Encoding.UTF8.GetString(result.Body.ToArray()));
+                return null != status && condition(status);
+            }, seconds) ? status : null;
+        }
+
+        public static bool waitFor(Func<bool> condition, int seconds) {
+            for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(50)) {
+                if (condition()) {
+                    return true;
                 }
             }
-            return null;
+            return condition();
         }
 
         public Configuration configuration(int heartbeatSeconds) {
