@@ -59,10 +59,6 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             this.broker.Dispose();
         }
 
-        private static bool alive(int pid) {
-            return File.Exists("/proc/" + pid + "/stat");
-        }
-
         private void cancel(string type, string pid) {
             TerminateProcessMessage message = new TerminateProcessMessage() { pid = pid };
             message.Metadata = new Metadata() { MessageType = type, source = "controller:1" };
@@ -117,7 +113,7 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             this.cancel("CancelResource", resource.ToString());
             this.cancel("CancelService", service.ToString());
             Assert.True(TestBroker.waitFor(() => 1 == agent.Services.ServiceList.Count && service != agent.Services.ServiceList[0].PID, 20));
-            Assert.False(alive(resource) || alive(service));
+            Assert.False(TestBroker.alive(resource) || TestBroker.alive(service));
             Assert.Equal(1, resourcesStarted);
             Assert.NotEqual(resource, agent.Resources.ResourceList.Single().PID);
             Assert.Equal(3, agent.AvailableResources);
@@ -157,7 +153,7 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
 
             Assert.True(TestBroker.waitFor(() => agent.Resources.ResourceList.Any(r => silent != r.PID) && agent.Services.ServiceList.Any(s => hung != s.PID), 15));
             Assert.True(TestBroker.waitFor(() => 1 == agent.Resources.ResourceList.Count && 1 == agent.Services.ServiceList.Count, 5));
-            Assert.False(alive(silent) || alive(hung));
+            Assert.False(TestBroker.alive(silent) || TestBroker.alive(hung));
             Assert.Single(terminated);
         }
 
@@ -188,7 +184,7 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             cybeVel first = this.start(configuration);
             List<string> children = first.Resources.Processes.Concat(first.Services.Processes).ToList();
             first.shutdownAgent();
-            Assert.All(children, pid => Assert.True(alive(Convert.ToInt32(pid))));
+            Assert.All(children, pid => Assert.True(TestBroker.alive(Convert.ToInt32(pid))));
 
             cybeVel second = this.start(this.configuration(1, 1, 60));
             Assert.Equal(children, second.Resources.Processes.Concat(second.Services.Processes));

@@ -21,10 +21,6 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             throw new Exception("No child of " + pid);
         }
 
-        private static bool alive(int pid) {
-            return File.Exists("/proc/" + pid + "/stat");
-        }
-
         [Fact]
         public void removeStopsTheWholeTreeAndTakesTheChildOffItsPool() {
             using (TestBroker broker = new TestBroker()) {
@@ -44,14 +40,14 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
                     int serviceChild = firstChildOf(service);
 
                     Assert.True(agent.removeResource(0));
-                    Assert.False(alive(resource) || alive(resourceChild));
+                    Assert.False(TestBroker.alive(resource) || TestBroker.alive(resourceChild));
                     Assert.Empty(agent.Resources.ResourceList);
                     Assert.Equal(5, agent.AvailableResources);
                     agent.ensureResourceCapacity();
                     Assert.Empty(agent.Resources.ResourceList);
 
                     Assert.True(agent.removeService(0));
-                    Assert.False(alive(service) || alive(serviceChild));
+                    Assert.False(TestBroker.alive(service) || TestBroker.alive(serviceChild));
                     Assert.Empty(agent.Services.ServiceList);
                 }
                 finally {

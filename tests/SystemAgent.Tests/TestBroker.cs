@@ -60,6 +60,10 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             return condition();
         }
 
+        public static bool alive(int pid) {
+            return File.Exists("/proc/" + pid + "/stat");
+        }
+
         public Configuration configuration(int heartbeatSeconds) {
             Configuration configuration = new Configuration();
             configuration.Heartbeat = new Heartbeat() { seconds = heartbeatSeconds };
