@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -76,11 +75,7 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
         private void silence(int pid, BravilioAdminMessage lastStatus) {
             Process.Start("kill", "-STOP " + pid).WaitForExit();
             string version = FileVersionInfo.GetVersionInfo(typeof(cybeVel).Assembly.Location).FileVersion;
-            using (NamedPipeClientStream client = new NamedPipeClientStream(".", "ixreRio_Agent_" + version + Environment.ProcessId, PipeDirection.InOut, PipeOptions.None)) {
-                client.Connect(1000);
-                byte[] bytes = this.utility.encodeBytes(lastStatus);
-                client.Write(bytes, 0, bytes.Length);
-            }
+            TestBroker.send("ixreRio_Agent_" + version + Environment.ProcessId, this.utility.encodeBytes(lastStatus));
         }
 
         [Fact]

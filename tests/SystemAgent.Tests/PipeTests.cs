@@ -34,11 +34,7 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
         }
 
         private void send(string pipe, BravilioAdminMessage message) {
-            using (NamedPipeClientStream client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.None)) {
-                client.Connect(1000);
-                byte[] bytes = this.utility.encodeBytes(message);
-                client.Write(bytes, 0, bytes.Length);
-            }
+            TestBroker.send(pipe, this.utility.encodeBytes(message));
         }
 
         [Fact]

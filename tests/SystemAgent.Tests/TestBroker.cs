@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Text;
 using Bravilio.ixreRio.Admin.Message;
 using System.Threading;
@@ -58,6 +59,16 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
                 }
             }
             return condition();
+        }
+
+        /// <summary>
+        /// Writes one message to a pipe, as a child writes its status.
+        /// </summary>
+        public static void send(string pipe, byte[] message) {
+            using (NamedPipeClientStream client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.None)) {
+                client.Connect(1000);
+                client.Write(message, 0, message.Length);
+            }
         }
 
         public static bool alive(int pid) {
