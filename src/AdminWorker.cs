@@ -203,15 +203,23 @@ namespace Bravilio.ixreRio.SystemAgent
         private void HeartbeatCallback( Object state )
         {
             logger.Debug("Heartbeat - beat.");
-            //send pulse to controller
-            sendStatusToController();
+            // Any failure ends in the catch below, so one bad beat never ends the agent and the
+            // next beat runs as usual.
+            try
+            {
+                //send pulse to controller
+                sendStatusToController();
 
-            //check for any missing resources
-            agent.ensureResourceCapacity();
+                //check for any missing resources
+                agent.ensureResourceCapacity();
 
-            //check for any missing services
-            agent.ensureServiceAvailability();
-            
+                //check for any missing services
+                agent.ensureServiceAvailability();
+            }
+            catch ( Exception e )
+            {
+                logger.Warn("Exception during the heartbeat: [.] " + e);
+            }
         }
         #endregion
 

@@ -177,7 +177,7 @@ namespace Bravilio.ixreRio.SystemAgent {
                 }
                 
             }
-            while (numBytesRead > 0 || (pipeServer.IsMessageComplete == false));
+            while (numBytesRead > 0 && (pipeServer.IsMessageComplete == false));
             
             uniDecoder.Reset();
 

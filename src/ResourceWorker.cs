@@ -74,8 +74,9 @@ namespace Bravilio.ixreRio.SystemAgent {
             String loggingMessage = this.messageUtility.encode(registrationMessage);
 
 
+            NamedPipeClientStream pipeClient = null;
             try {
-                NamedPipeClientStream pipeClient = new NamedPipeClientStream(".",
+                pipeClient = new NamedPipeClientStream(".",
                         resourcePipeName, PipeDirection.InOut, PipeOptions.None);
 
    
@@ -131,6 +132,12 @@ namespace Bravilio.ixreRio.SystemAgent {
             }
             catch (Exception e) {
                 logger.Warn("Exception retrieving the resource type.", e); 
+            }
+            finally {
+                // The pipe is closed on every path, including a failed read or decode.
+                if (pipeClient != null) {
+                    pipeClient.Close();
+                }
             }
 
             return returnResourceType;
@@ -218,8 +225,8 @@ namespace Bravilio.ixreRio.SystemAgent {
 
 
         /// <summary>
-        /// Unlike the listener's reader, this also stops after a short chunk, which fits a reply
-        /// that arrives as one message.
+        /// Like the listener's reader, this stops once the reply message is complete, so a reply
+        /// of exactly 256 bytes is not followed by a read that waits for more.
         /// </summary>
         private String readMessage(PipeStream pipeServer) {
             
@@ -246,7 +253,7 @@ namespace Bravilio.ixreRio.SystemAgent {
                 }
                 
             }
-            while (numBytesRead == BUFFERSIZE || (numBytesRead > 0 && pipeServer.IsMessageComplete == false));
+            while (numBytesRead > 0 && pipeServer.IsMessageComplete == false);
             
             uniDecoder.Reset();
             

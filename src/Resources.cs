@@ -79,8 +79,8 @@ namespace Bravilio.ixreRio.SystemAgent {
         }
 
         /// <summary>
-        /// Not synchronized, and the increment and decrement below are not atomic, so concurrent
-        /// changes can lose an update.
+        /// Not synchronized; the increment and decrement below are, so concurrent changes through
+        /// them do not lose an update.
         /// </summary>
         public int AvailableResources {
             get {
@@ -186,8 +186,8 @@ namespace Bravilio.ixreRio.SystemAgent {
                 // A resource counts as silent once twice its reported interval has passed; for
                 // example, a 30 s heartbeat is flagged after more than 60 s without a message.
                 TimeSpan timeSpan2 = resource.Heartbeat.Add(resource.Heartbeat);
-                // If no interval has been reported yet, the heartbeat is zero, so any elapsed time
-                // at all flags the resource.
+                // Until its first status, a resource has the interval it was given when it was
+                // started or adopted; a reported interval of zero flags it at the next check.
                 if ( timeSpan2 < (now - timestamp)) {
                     pids.Add(pid);
                     if (resource.Status != null) {
@@ -252,11 +252,13 @@ namespace Bravilio.ixreRio.SystemAgent {
         }
 
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void availableResourcesIncrement(int resourceCost) {        
             this.availableResources+= resourceCost;
         }
 
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void availableResourcesDecrement(int resourceCost) {
             this.availableResources -= resourceCost;
         }

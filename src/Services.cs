@@ -48,9 +48,9 @@ namespace Bravilio.ixreRio.SystemAgent {
         public Dictionary<String, List<String>> ServiceLists {
             [MethodImpl(MethodImplOptions.Synchronized)]
             get {
-                // The live dictionary is returned, not a copy, so callers that read or change it
-                // do so outside this object's lock.
-                return this.serviceNames;
+                // A copy of the map and of its PID lists is returned, taken under this object's
+                // lock, so callers can read it while services are added or removed.
+                return this.serviceNames.ToDictionary(entry => entry.Key, entry => new List<String>(entry.Value));
             }
         }
 

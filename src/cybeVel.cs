@@ -481,12 +481,12 @@ namespace Bravilio.ixreRio.SystemAgent
                     try
                     {
                         Directory.Delete(path, true);
-                        Thread.Sleep(100);
                     }
                     catch (Exception ee)
                     {
                         logger.Warn("Failed to delete temp directory: ", ee);
                     }
+                    Thread.Sleep(100);
                     ++retry;
                 }
             }
@@ -605,7 +605,7 @@ namespace Bravilio.ixreRio.SystemAgent
             {
                 // taskkill /T /F ends the whole tree under this PID. Its own failure is ignored,
                 // because success is judged only by whether the PID can still be looked up.
-                Process.Start("taskkill", "/T /F /PID " + pid);
+                Process.Start("taskkill", "/T /F /PID " + pid).Dispose();
             }
             catch (Exception ee)
             {
@@ -623,6 +623,7 @@ namespace Bravilio.ixreRio.SystemAgent
                 return true;
             }
             // was not killed
+            p.Dispose();
             return false;
         }
 
@@ -763,6 +764,9 @@ namespace Bravilio.ixreRio.SystemAgent
                                 s.PID = instance.Id;
                                 s.ProcessName = service.baseProcessName;
                                 s.IsRunning = true;
+                                // Adopted instances get the same 1-minute heartbeat interval as
+                                // new ones, until their first status.
+                                s.Heartbeat = new TimeSpan(0, 1, 0);
                                 s.ServiceProcess = instance;
                                 s.ServiceProcess.EnableRaisingEvents = true;
                                 s.ServiceProcess.Exited += new System.EventHandler(this.ProcessDone);
@@ -802,6 +806,7 @@ namespace Bravilio.ixreRio.SystemAgent
                         s.PID = pr.Id;
                         s.ProcessName = cfg.baseProcessName;
                         s.IsRunning = true;
+                        s.Heartbeat = new TimeSpan(0, 1, 0);
                         s.ServiceProcess = pr;
                         s.ServiceProcess.EnableRaisingEvents = true;
                         s.ServiceProcess.Exited += new System.EventHandler(this.ProcessDone);
@@ -864,6 +869,7 @@ namespace Bravilio.ixreRio.SystemAgent
                         r.PID = pr.Id;
                         r.ProcessName = targetResourceType;
                         r.IsRunning = true;
+                        r.Heartbeat = new TimeSpan(0, 1, 0);
                         r.ResourceProcess = pr;
                         r.ResourceProcess.EnableRaisingEvents = true;
                         r.ResourceProcess.Exited += new System.EventHandler(this.ProcessDone);
@@ -893,8 +899,9 @@ namespace Bravilio.ixreRio.SystemAgent
                         count = this.services.ServiceLists[service.ServiceType].Count;
                     }
                     if (logger.IsDebugEnabled) logger.Debug("The service type: " + service.ServiceType + " has " + count + " running instances of " + service.start + " configured instances");
-                    // Keeps starting until the running count for this type reaches start. The
-                    // count is re-read from the pool after each attempt.
+                    // Keeps starting until the running count for this type reaches start, or a start
+                    // fails; the next heartbeat tries again. The count is re-read from the pool
+                    // after each attempt.
                     while (count < service.start)
                     {
                         logger.Warn("Starting services: " + service.ServiceType + " start: " + service.start + " count: " + count);
@@ -904,6 +911,10 @@ namespace Bravilio.ixreRio.SystemAgent
                             count = this.services.ServiceLists[service.ServiceType].Count;
                         }
                         logger.Warn("After start success: " + success + " count: " + count);
+                        if (!success)
+                        {
+                            break;
+                        }
                     }
                 }
             }
@@ -921,10 +932,11 @@ namespace Bravilio.ixreRio.SystemAgent
                 foreach (ResourceConfig resource in resourceConfig)
                 {
                     int count = resources.getResourceCount(resource.ResourceType);
-                    // Stops when the budget can no longer cover this type's cost or the start
-                    // count is reached. For example, with 7 available, a cost of 3 and a start of
-                    // 4, two instances start and 1 point is left over. Types are filled in
-                    // configuration order, so earlier types take the budget first.
+                    // Stops when the budget can no longer cover this type's cost, the start count is
+                    // reached, or a start fails; the next heartbeat tries again. For example, with 7
+                    // available, a cost of 3 and a start of 4, two instances start and 1 point is
+                    // left over. Types are filled in configuration order, so earlier types take the
+                    // budget first.
                     while (resources.AvailableResources >= resource.resourceCost && count < resource.start)
                     {
                         logger.Warn("Starting resources: " + resource.ResourceType + " cost: " + resource.resourceCost + " start: " + resource.start);
@@ -932,6 +944,10 @@ namespace Bravilio.ixreRio.SystemAgent
                         bool success = startResource(resource.ResourceType);
                         count = resources.getResourceCount(resource.ResourceType);
                         logger.Warn("After start success: " + success + " available: " + resources.AvailableResources + " count: " + count);
+                        if (!success)
+                        {
+                            break;
+                        }
                     }
                 }
             }
@@ -960,7 +976,7 @@ namespace Bravilio.ixreRio.SystemAgent
                     // The concern here is that the resource might have responded right as we were going to stop it.
                     // As a messure to insure that we do not kill a properly operation resource, we will recall this
                     // resource type.  If it is not null, we just continue.
-                    string resType = resourceWorker.retrieveResourceType("ixreRio_ResourceAdapter_" + id);
+                    string resType = resourceWorker.retrieveResourceType("ixreRio_ResourceAdapter_" + SERVICE_VERSION + id);
                     // If the id came back, we are still in business, if it returned null the resource is truely dead and
                     // we need to clean house.
                     if (string.IsNullOrEmpty(resType))
@@ -1039,7 +1055,7 @@ namespace Bravilio.ixreRio.SystemAgent
                     // The concern here is that the resource might have responded right as we were going to stop it.
                     // As a messure to insure that we do not kill a properly operation resource, we will recall this
                     // resource type.  If it is not null, we just continue.
-                    string resType = resourceWorker.retrieveResourceType("ixreRio_ResourceAdapter_" + id);
+                    string resType = resourceWorker.retrieveResourceType("ixreRio_ResourceAdapter_" + SERVICE_VERSION + id);
                     // If the id came back, we are still in business, if it returned null the resource is truely dead and
                     // we need to clean house.
                     if (string.IsNullOrEmpty(resType))

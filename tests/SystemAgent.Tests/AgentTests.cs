@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Bravilio.ixreRio.Admin.Message;
 using RabbitMQ.Client;
 using Xunit;
@@ -80,6 +81,15 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
 
         [Fact]
         public void startFillsThePoolsAndTheHeartbeatReportsWhatTheChildrenReported() {
+            // Children that cannot be started leave the pools empty, and the start still ends.
+            Configuration broken = this.configuration(3, 1, 60);
+            broken.resources[0].executable = broken.services[0].executable = "/nonexistent/Adapter";
+            Task<cybeVel> brokenStart = Task.Run(() => this.start(broken));
+            Assert.True(brokenStart.Wait(10000));
+            Assert.Empty(brokenStart.Result.Resources.ResourceList);
+            Assert.Empty(brokenStart.Result.Services.ServiceList);
+            brokenStart.Result.shutdownAgent();
+
             cybeVel agent = this.start(this.configuration(3, 1, 1));
             Assert.Equal(2, agent.Resources.ResourceList.Count);
             Assert.Single(agent.Services.ServiceList);
@@ -93,6 +103,14 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             Assert.Equal(agent.Services.Processes[0], status.ServiceStatuses[0].process);
             Assert.Equal(this.serviceType, status.ServiceStatuses[0].ServiceType);
             Assert.Equal(3, status.ConfiguredResources[0].count);
+
+            // A beat that fails on a listed service that has already exited leaves the beats going.
+            Process exited = Process.Start("true");
+            exited.WaitForExit();
+            agent.Services.add(new Service() { PID = exited.Id, ServiceType = this.serviceType, ServiceProcess = exited, IsRunning = true });
+            this.broker.waitForStatus(s => true, 5);
+            Assert.NotNull(this.broker.waitForStatus(s => true, 5));
+            agent.Services.remove(exited.Id);
         }
     
         [Fact]
@@ -133,6 +151,15 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             Assert.Equal(5, agent.AvailableResources);
             Assert.True(TestBroker.waitFor(() => 1 == agent.Resources.ResourceList.Count, 5));
             Assert.Equal(3, agent.AvailableResources);
+
+            // A resource reported hung that still answers on its own pipe is kept.
+            Resource answering = agent.Resources.ResourceList[0];
+            ResourceStatusMessage hungStatus = new ResourceStatusMessage() { Heartbeat = new Heartbeat() { minutes = 1 } };
+            hungStatus.Metadata = new Metadata() { MessageType = "RESOURCE_STATUS_MESSAGE", source = this.resourceType + ":" + answering.PID };
+            hungStatus.ResourceStatus = new ResourceStatus() { ResourceType = this.resourceType, process = answering.PID.ToString(), HealthCode = HealthCode.RESOURCE_ABNORMAL };
+            agent.Resources.update(hungStatus);
+            agent.ensureResourceCapacity();
+            Assert.Equal(answering.PID, agent.Resources.ResourceList.Single().PID);
 
             int silent = agent.Resources.ResourceList[0].PID;
             ResourceStatusMessage lastResourceStatus = new ResourceStatusMessage() { Heartbeat = new Heartbeat() };

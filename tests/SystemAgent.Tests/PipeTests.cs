@@ -57,6 +57,14 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             Assert.Equal(TimeSpan.FromSeconds(5), resource.Heartbeat);
             Assert.Equal(TimeSpan.FromMinutes(2), service.Heartbeat);
             Assert.Equal(new[] { "4242" }, this.resources.Processes);
+
+            // A child that keeps its connection open after its message is heard all the same.
+            using (NamedPipeClientStream client = new NamedPipeClientStream(".", this.pipeName, PipeDirection.InOut, PipeOptions.None)) {
+                client.Connect(1000);
+                byte[] message = this.utility.encodeBytes(this.resourceStatus("4242", "db", 9));
+                client.Write(message, 0, message.Length);
+                Assert.True(TestBroker.waitFor(() => TimeSpan.FromSeconds(9) == resource.Heartbeat, 2));
+            }
         }
 
         /// <summary>

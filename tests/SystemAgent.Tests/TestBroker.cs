@@ -23,6 +23,14 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
         public string ControllerExchange = "test.co." + Guid.NewGuid();
         public string ControllerQueue;
 
+        /// <summary>
+        /// The tests block pool threads while the agent's pipes need pool threads to take a
+        /// connection, so the pool starts with enough of them.
+        /// </summary>
+        static TestBroker() {
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         public TestBroker() {
             this.Channel = this.Connection.CreateModel();
             this.Channel.ExchangeDeclare(this.ControllerExchange, ExchangeType.Direct, false, true, null);
