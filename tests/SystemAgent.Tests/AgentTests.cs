@@ -154,6 +154,7 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
 
             // A resource reported hung that still answers on its own pipe is kept.
             Resource answering = agent.Resources.ResourceList[0];
+            Assert.True(TestBroker.waitFor(() => null != answering.Status, 5));
             ResourceStatusMessage hungStatus = new ResourceStatusMessage() { Heartbeat = new Heartbeat() { minutes = 1 } };
             hungStatus.Metadata = new Metadata() { MessageType = "RESOURCE_STATUS_MESSAGE", source = this.resourceType + ":" + answering.PID };
             hungStatus.ResourceStatus = new ResourceStatus() { ResourceType = this.resourceType, process = answering.PID.ToString(), HealthCode = HealthCode.RESOURCE_ABNORMAL };
