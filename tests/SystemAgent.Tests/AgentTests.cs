@@ -79,6 +79,13 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             TestBroker.send("ixreRio_Agent_" + version + Environment.ProcessId, this.utility.encodeBytes(lastStatus));
         }
 
+        private ResourceStatusMessage resourceStatus(int pid, HealthCode health, Heartbeat heartbeat) {
+            ResourceStatusMessage status = new ResourceStatusMessage() { Heartbeat = heartbeat };
+            status.Metadata = new Metadata() { MessageType = "RESOURCE_STATUS_MESSAGE", source = this.resourceType + ":" + pid };
+            status.ResourceStatus = new ResourceStatus() { ResourceType = this.resourceType, process = pid.ToString(), HealthCode = health };
+            return status;
+        }
+
         [Fact]
         public void startFillsThePoolsAndTheHeartbeatReportsWhatTheChildrenReported() {
             // Children that cannot be started leave the pools empty, and the start still ends.
@@ -155,18 +162,12 @@ namespace Bravilio.ixreRio.SystemAgent.Tests {
             // A resource reported hung that still answers on its own pipe is kept.
             Resource answering = agent.Resources.ResourceList[0];
             Assert.True(TestBroker.waitFor(() => null != answering.Status, 5));
-            ResourceStatusMessage hungStatus = new ResourceStatusMessage() { Heartbeat = new Heartbeat() { minutes = 1 } };
-            hungStatus.Metadata = new Metadata() { MessageType = "RESOURCE_STATUS_MESSAGE", source = this.resourceType + ":" + answering.PID };
-            hungStatus.ResourceStatus = new ResourceStatus() { ResourceType = this.resourceType, process = answering.PID.ToString(), HealthCode = HealthCode.RESOURCE_ABNORMAL };
-            agent.Resources.update(hungStatus);
+            agent.Resources.update(this.resourceStatus(answering.PID, HealthCode.RESOURCE_ABNORMAL, new Heartbeat() { minutes = 1 }));
             agent.ensureResourceCapacity();
             Assert.Equal(answering.PID, agent.Resources.ResourceList.Single().PID);
 
             int silent = agent.Resources.ResourceList[0].PID;
-            ResourceStatusMessage lastResourceStatus = new ResourceStatusMessage() { Heartbeat = new Heartbeat() };
-            lastResourceStatus.Metadata = new Metadata() { MessageType = "RESOURCE_STATUS_MESSAGE", source = this.resourceType + ":" + silent };
-            lastResourceStatus.ResourceStatus = new ResourceStatus() { ResourceType = this.resourceType, process = silent.ToString() };
-            this.silence(silent, lastResourceStatus);
+            this.silence(silent, this.resourceStatus(silent, HealthCode.RESOURCE_NORMAL, new Heartbeat()));
 
             int hung = agent.Services.ServiceList[0].PID;
             ServiceStatusMessage lastServiceStatus = new ServiceStatusMessage() { Heartbeat = new Heartbeat() { minutes = 1 } };
