@@ -542,8 +542,6 @@ namespace Bravilio.ixreRio.SystemAgent
                 int count = 0;
                 bool killed = false;
                 int processID = lstOfProcessID[i];
-                count = 0;
-                killed = false;
 
                 // Try a safe shutdown
                 while (false == killed && 5 > count)
@@ -742,11 +740,11 @@ namespace Bravilio.ixreRio.SystemAgent
                             // ixreRio gives <name>_<pid> instead.
                             if (!procName.StartsWith("ixreRio"))
                             {
-                                pipeName = "ixreRio_" + procName + "_" + SERVICE_VERSION + Convert.ToString(instance.Id); ;
+                                pipeName = "ixreRio_" + procName + "_" + SERVICE_VERSION + Convert.ToString(instance.Id);
                             }
                             else
                             {
-                                pipeName = procName + "_" + Convert.ToString(instance.Id); ;
+                                pipeName = procName + "_" + Convert.ToString(instance.Id);
                             }
                             
                             // See if our ResourceWorker has received a message from this
