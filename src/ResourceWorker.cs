@@ -71,7 +71,7 @@ namespace Bravilio.ixreRio.SystemAgent {
 
             AgentRegistrationMessage registrationMessage = (AgentRegistrationMessage)this.messageUtility.createAgentRegistrationMessage(this.pipeName);
 
-            String loggingMessage = this.messageUtility.encode(registrationMessage);
+            String registrationString = this.messageUtility.encode(registrationMessage);
 
 
             NamedPipeClientStream pipeClient = null;
@@ -85,10 +85,10 @@ namespace Bravilio.ixreRio.SystemAgent {
                 pipeClient.Connect(200);
                 pipeClient.ReadMode = PipeTransmissionMode.Message;
 
-                StreamWriter pipeServer = new StreamWriter(pipeClient);
+                StreamWriter pipeWriter = new StreamWriter(pipeClient);
 
-                pipeServer.WriteLine(loggingMessage);
-                pipeServer.Flush();
+                pipeWriter.WriteLine(registrationString);
+                pipeWriter.Flush();
                 // Waiting for the peer to drain the pipe makes sure the request has been read
                 // before the reply is awaited.
                 pipeClient.WaitForPipeDrain();
@@ -228,7 +228,7 @@ namespace Bravilio.ixreRio.SystemAgent {
         /// Like the listener's reader, this stops once the reply message is complete, so a reply
         /// of exactly 256 bytes is not followed by a read that waits for more.
         /// </summary>
-        private String readMessage(PipeStream pipeServer) {
+        private String readMessage(PipeStream pipeClient) {
             
             Decoder uniDecoder = UTF8Encoding.Default.GetDecoder();
             
@@ -244,7 +244,7 @@ namespace Bravilio.ixreRio.SystemAgent {
 
             do {
                 
-                numBytesRead = pipeServer.Read(byteBuffer, 0, BUFFERSIZE);
+                numBytesRead = pipeClient.Read(byteBuffer, 0, BUFFERSIZE);
                 
                 if (numBytesRead > 0) {
                     int numCharRead = uniDecoder.GetCharCount(byteBuffer, 0, numBytesRead);
@@ -253,7 +253,7 @@ namespace Bravilio.ixreRio.SystemAgent {
                 }
                 
             }
-            while (numBytesRead > 0 && pipeServer.IsMessageComplete == false);
+            while (numBytesRead > 0 && pipeClient.IsMessageComplete == false);
             
             uniDecoder.Reset();
             

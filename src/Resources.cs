@@ -58,16 +58,16 @@ namespace Bravilio.ixreRio.SystemAgent {
             [MethodImpl(MethodImplOptions.Synchronized)]
             get {
 
-                List<String> returnResourceDataSources = new List<String>();
+                List<String> returnResourceNames = new List<String>();
 
                 
                 foreach (String resourceName in this.runningResourceNames.Keys) {
                     List<String> idList = runningResourceNames[resourceName];
                     if (idList.Count > 0) {
-                        returnResourceDataSources.Add(resourceName);
+                        returnResourceNames.Add(resourceName);
                     }
                 }
-                return returnResourceDataSources;
+                return returnResourceNames;
             }
         }
 
@@ -185,10 +185,10 @@ namespace Bravilio.ixreRio.SystemAgent {
 
                 // A resource counts as silent once twice its reported interval has passed; for
                 // example, a 30 s heartbeat is flagged after more than 60 s without a message.
-                TimeSpan timeSpan2 = resource.Heartbeat.Add(resource.Heartbeat);
+                TimeSpan twiceHeartbeat = resource.Heartbeat.Add(resource.Heartbeat);
                 // Until its first status, a resource has the interval it was given when it was
                 // started or adopted; a reported interval of zero flags it at the next check.
-                if ( timeSpan2 < (now - timestamp)) {
+                if ( twiceHeartbeat < (now - timestamp)) {
                     pids.Add(pid);
                     if (resource.Status != null) {
                         // The entry is only marked, not removed; the caller decides what to do

@@ -161,8 +161,8 @@ namespace Bravilio.ixreRio.SystemAgent {
 
                 // A service is silent once twice its reported interval has passed; with a 10 s
                 // heartbeat, that is after more than 20 s.
-                TimeSpan timeSpan2 = service.Heartbeat.Add(service.Heartbeat);
-                if (timeSpan2 < (now - timestamp)) {
+                TimeSpan twiceHeartbeat = service.Heartbeat.Add(service.Heartbeat);
+                if (twiceHeartbeat < (now - timestamp)) {
                     pids.Add(pid);
                     if (service.Status != null) {
                         service.Status.HealthCode = HealthCode.RESOURCE_NOT_RUNNING;

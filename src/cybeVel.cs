@@ -514,11 +514,11 @@ namespace Bravilio.ixreRio.SystemAgent
                     // This is the child's own ProcessID. It is recursed into so grandchildren are
                     // collected too. The Contains check stops a PID that is already listed from
                     // being walked again.
-                    var parentID = (Convert.ToInt32(mo["ProcessID"]));
-                    if (!lstOfProcessID.Contains(parentID))
+                    var childID = Convert.ToInt32(mo["ProcessID"]);
+                    if (!lstOfProcessID.Contains(childID))
                     {
-                        lstOfProcessID.Add(parentID);
-                        FindAllChildrenProcess(parentID, lstOfProcessID);
+                        lstOfProcessID.Add(childID);
+                        FindAllChildrenProcess(childID, lstOfProcessID);
                     }
                 }
         }
@@ -780,11 +780,11 @@ namespace Bravilio.ixreRio.SystemAgent
                 {
                     // We calculate what the listener name should be based
                     // on the adapter name and the process ID
-                    String scName = "ixreRio_ServiceAdapter_" + Convert.ToString(pr.Id);
+                    String pipeName = "ixreRio_ServiceAdapter_" + Convert.ToString(pr.Id);
 
                     // See if our ResourceWorker has received a message from this
                     // known pipe name
-                    String targetResourceType = this.resourceWorker.retrieveResourceType(scName);
+                    String targetResourceType = this.resourceWorker.retrieveResourceType(pipeName);
 
                     if (logger.IsDebugEnabled) logger.Debug("Found running service: ServiceAdapter of type: " + targetResourceType);
 
@@ -848,11 +848,11 @@ namespace Bravilio.ixreRio.SystemAgent
 
                     // We calculate what the listener name should be based
                     // on the adapter name, the platform version and the process ID
-                    String scName = "ixreRio_ResourceAdapter_" + SERVICE_VERSION + Convert.ToString(pr.Id);
+                    String pipeName = "ixreRio_ResourceAdapter_" + SERVICE_VERSION + Convert.ToString(pr.Id);
 
                     // See if our ResourceWorker has received a message from this
                     // known pipe name
-                    String targetResourceType = this.resourceWorker.retrieveResourceType(scName);
+                    String targetResourceType = this.resourceWorker.retrieveResourceType(pipeName);
 
                     if (logger.IsDebugEnabled) logger.Debug("Registering running resource: ResourceAdapter of type: " + targetResourceType);
 
@@ -1042,13 +1042,13 @@ namespace Bravilio.ixreRio.SystemAgent
          * This function will identify and stop resources that gave gone silent or hung.  
          * This function will also refresh the listeners.
          */
-        private void handleHungResourceList(List<string> deadlist)
+        private void handleHungResourceList(List<string> hungList)
         {
             // Refresh all of the listeners
             resourceWorker.refreshListeners();
-            if (null != deadlist && 0 < deadlist.Count)
+            if (null != hungList && 0 < hungList.Count)
             {
-                foreach (string id in deadlist)
+                foreach (string id in hungList)
                 {
                     // The concern here is that the resource might have responded right as we were going to stop it.
                     // As a messure to insure that we do not kill a properly operation resource, we will recall this
@@ -1083,13 +1083,13 @@ namespace Bravilio.ixreRio.SystemAgent
          * This function will identify and stop services that gave gone silent or hung.  
          * This function will also refresh the listeners.
          */
-        private void handleHungServiceList(List<string> deadlist)
+        private void handleHungServiceList(List<string> hungList)
         {
             // Refresh all of the listeners
             resourceWorker.refreshListeners();
-            if (null != deadlist && 0 < deadlist.Count)
+            if (null != hungList && 0 < hungList.Count)
             {
-                foreach (string id in deadlist)
+                foreach (string id in hungList)
                 {
                     // The concern here is that the resource might have responded right as we 
                     // were going to stop it.
