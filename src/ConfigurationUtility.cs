@@ -21,14 +21,11 @@ namespace Bravilio.ixreRio.SystemAgent {
         /// The bytes must be UTF-8; other encodings will not give the same text back.
         /// </summary>
         public Configuration decode(byte[] config) {
-            String stringConfigString = System.Text.Encoding.UTF8.GetString(config);
-            return decode(stringConfigString);    
+            return decode(System.Text.Encoding.UTF8.GetString(config));
         }
 
         public Configuration decode(string config) {
-            StringReader stringReader = new StringReader(config);
-            Configuration configuration = (Configuration)this.serializer.Deserialize(stringReader);
-            return configuration;
+            return (Configuration)this.serializer.Deserialize(new StringReader(config));
         }
 
 
@@ -37,9 +34,7 @@ namespace Bravilio.ixreRio.SystemAgent {
             // writers.
             using (Stream stream = new FileStream(configFile, FileMode.Open, FileAccess.Read, FileShare.Read)) {
 
-                Configuration configuration = (Configuration) this.serializer.Deserialize(stream);
-
-                return configuration;
+                return (Configuration)this.serializer.Deserialize(stream);
 
             }
         }
@@ -51,16 +46,12 @@ namespace Bravilio.ixreRio.SystemAgent {
              StringWriter sw = new StringWriter();
  
              this.serializer.Serialize(sw, config); 
-             String returnString = sw.GetStringBuilder().ToString() ;
-
-             return returnString;
+             return sw.GetStringBuilder().ToString();
         }
 
         public byte [] encodeBytes(Configuration config) {
  
-            string stringConfig = this.encode(config);
-            byte[] byteConfig = System.Text.Encoding.UTF8.GetBytes(stringConfig);
-            return byteConfig;
+            return System.Text.Encoding.UTF8.GetBytes(this.encode(config));
 
         }
 

@@ -956,8 +956,7 @@ namespace Bravilio.ixreRio.SystemAgent
          */
         private string createIdentifier(string baseID)
         {
-            Process currproc = Process.GetCurrentProcess();
-            return string.Format("{0}:{1}", baseID, currproc.Id);
+            return string.Format("{0}:{1}", baseID, Process.GetCurrentProcess().Id);
         }
 
         /*
@@ -1148,8 +1147,7 @@ namespace Bravilio.ixreRio.SystemAgent
                     info.WorkingDirectory = cfg.workingDirectory;
                     // Arguments passed to the child, in order: base process name, config file,
                     // type, and this agent's PID.
-                    string arguments = cfg.baseProcessName + " " + cfg.configurationFileName + " " + type + " " + Process.GetCurrentProcess().Id;
-                    info.Arguments = arguments;
+                    info.Arguments = cfg.baseProcessName + " " + cfg.configurationFileName + " " + type + " " + Process.GetCurrentProcess().Id;
                     svc.ServiceProcess = Process.Start(info);
                     svc.ServiceProcess.EnableRaisingEvents = true;
                     svc.ServiceProcess.Exited += new System.EventHandler(this.ProcessDone);
@@ -1204,8 +1202,7 @@ namespace Bravilio.ixreRio.SystemAgent
                     ProcessStartInfo info = new ProcessStartInfo();
                     info.FileName = cfg.executable;
                     info.WorkingDirectory = cfg.workingDirectory;
-                    string arguments = cfg.baseProcessName + " " + cfg.configurationFileName + " " + type + " " + Process.GetCurrentProcess().Id;
-                    info.Arguments = arguments;
+                    info.Arguments = cfg.baseProcessName + " " + cfg.configurationFileName + " " + type + " " + Process.GetCurrentProcess().Id;
                     r.ResourceProcess = Process.Start(info);
                     r.ResourceProcess.EnableRaisingEvents = true;
                     r.ResourceProcess.Exited += new System.EventHandler(this.ProcessDone);
